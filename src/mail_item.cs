@@ -527,12 +527,14 @@ namespace BelteTro
 
                     // Credentials are always set, even when User and PassWord are still empty, so
                     // login is never skipped by this code.
-                    SmtpClient SMTP = new SmtpClient(m_Host, m_Port);
-                    SMTP.Credentials = new System.Net.NetworkCredential(m_user, m_password);
-                    SMTP.EnableSsl = m_SSL;
-                    // Recipients, headers and attachments are kept after sending, so a second Send
-                    // delivers to the same list again unless Clear is called first.
-                    SMTP.Send(mailman);
+                    using (SmtpClient SMTP = new SmtpClient(m_Host, m_Port))
+                    {
+                        SMTP.Credentials = new System.Net.NetworkCredential(m_user, m_password);
+                        SMTP.EnableSsl = m_SSL;
+                        // Recipients, headers and attachments are kept after sending, so a second Send
+                        // delivers to the same list again unless Clear is called first.
+                        SMTP.Send(mailman);
+                    }
 
                     
 
