@@ -13,7 +13,6 @@ namespace BelteTro
         [ClassInterface(ClassInterfaceType.AutoDual)]  //is needed for the COM componenent, reference vc# and not to use it always
         public class mail_item
         {
-            private const  string V = "";
             //Table for all properties
             private string m_from;
             private string m_replyto;
